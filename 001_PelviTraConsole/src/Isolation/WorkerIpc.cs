@@ -1,0 +1,34 @@
+using System.Text.Json;
+using AlveVio.SDK.Enums;
+using AlveVio.SDK.Models;
+
+namespace PelviTra.Console.Isolation;
+
+internal sealed record BarClosedCommand(string Symbol, BarPeriod Period, Bar Bar);
+internal sealed record WorkerReadyInfo(IReadOnlyList<string> RobotNames);
+
+internal static class IpcJson
+{
+    internal static readonly JsonSerializerOptions Options = new(JsonSerializerDefaults.Web)
+    {
+        PropertyNameCaseInsensitive = true
+    };
+
+    public static JsonElement Element<T>(T value) => JsonSerializer.SerializeToElement(value, Options);
+
+    /// <summary>
+    /// A JSON null payload throws here instead of returning null.
+    /// </summary>
+    public static T Value<T>(JsonElement element)
+        => JsonSerializer.Deserialize<T>(element, Options)
+           ?? throw new InvalidOperationException($"IPC payload {typeof(T).Name} olarak okunamadı.");
+
+    /// <summary>
+    /// A JSON null or a default (Undefined) element means no payload; deserializing an Undefined
+    /// element would throw instead.
+    /// </summary>
+    public static T? NullableValue<T>(JsonElement element) where T : class
+        => element.ValueKind is JsonValueKind.Null or JsonValueKind.Undefined
+            ? null
+            : JsonSerializer.Deserialize<T>(element, Options);
+}

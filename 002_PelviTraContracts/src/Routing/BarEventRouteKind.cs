@@ -1,0 +1,14 @@
+using PelviTra.Contracts.Events;
+using PelviTra.Contracts.MarketData;
+
+namespace PelviTra.Contracts.Routing;
+
+/// <summary>
+/// Starts at 1, so an unset 0 names no route kind.
+/// </summary>
+public enum BarEventRouteKind
+{
+    Updated = 1,
+    Closed = 2,
+    Corrected = 3
+}
