@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using PelviTra.Contracts.ModelLab;
 using PelviTra.Contracts.Primitives;
 
 namespace PelviTra.Contracts.Algo;

@@ -57,7 +57,7 @@ public sealed record BacktestPreflightResponse
     public string ReadinessCode { get; init; } = "ready";
     public string ReadinessMessage { get; init; } = string.Empty;
     public BacktestPreflightLimits EffectiveLimits { get; init; } = new();
-    public UniverseSnapshot Universe { get; init; } = new();
+    public UniverseSnapshot? Universe { get; init; }
     public int SymbolCount { get; init; }
     public IReadOnlyList<BacktestRejectedSymbol> RejectedSymbols { get; init; } = [];
     public Timeframe Timeframe { get; init; }

@@ -105,7 +105,7 @@ public static class SavedScanCatchUpContract
         // Only schema version 1 and symbol-list universes are accepted.
         if (command.SchemaVersion != 1
             || target.DefinitionVersion <= 0
-            || target.Market == MarketCode.Unspecified
+            || target.Market == MarketCode.Unknown
             || target.Timeframe.IsEmpty
             || target.UniverseKind != UniverseKind.Symbols
             || target.EffectiveFromUtc == default

@@ -63,7 +63,7 @@ public static class CanonicalArchiveSymbolCatalog
     public static string CalculateSha256(IEnumerable<CanonicalArchiveSymbolV2> symbols, MarketCode expectedMarket)
     {
         var normalized = Normalize(symbols, expectedMarket);
-        // One "SYMBOL|market|segment" line per entry, e.g. "BTCUSDT|binance|cryptospot", joined by
+        // One "SYMBOL|market|segment" line per entry, e.g. "BTCUSDT|binancetr|cryptospot", joined by
         // '\n' with no trailing newline. Safe symbols cannot contain '|' or '\n', so the lines
         // stay unambiguous. Renaming an enum member changes every hash.
         var canonical = string.Join('\n', normalized.Select(item =>
@@ -82,14 +82,14 @@ public static class CanonicalArchiveSymbolCatalog
         && value.All(character => char.IsAsciiLetterOrDigit(character) || character is '-' or '.' or '_');
 
     /// <summary>
-    /// Bist accepts the four exchange segments, and Binance and Bybit only CryptoSpot. Any other
+    /// Bist accepts the four exchange segments, and BinanceTr and OkxTr only CryptoSpot. Any other
     /// market is rejected.
     /// </summary>
     private static bool IsSegmentCompatible(MarketCode market, MarketSegmentCode segment) => market switch
     {
         MarketCode.Bist => segment is MarketSegmentCode.Equity or MarketSegmentCode.Index
             or MarketSegmentCode.Derivatives or MarketSegmentCode.Other,
-        MarketCode.Binance or MarketCode.Bybit => segment is MarketSegmentCode.CryptoSpot,
+        MarketCode.BinanceTr or MarketCode.OkxTr => segment is MarketSegmentCode.CryptoSpot,
         _ => false
     };
 }

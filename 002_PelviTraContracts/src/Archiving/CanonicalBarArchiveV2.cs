@@ -85,7 +85,7 @@ public sealed record CanonicalBarArchiveV2
             throw Invalid("schema version is unsupported");
         if (MetadataCompleteness != ArchiveMetadataCompleteness.Canonical)
             throw Invalid("V2 rows must carry canonical metadata");
-        if (EventKind == ArchiveEventKind.Unspecified)
+        if (EventKind == ArchiveEventKind.Unknown)
             throw Invalid("event kind is required");
         if (string.IsNullOrWhiteSpace(SourceKind)) throw Invalid("source kind is required");
         // The default check is needed because an unset DateTimeOffset already has a zero offset
@@ -115,7 +115,7 @@ public sealed record CanonicalBarArchiveV2
             // stays optional.
             if (PreviousRevision is null or <= 0
                 || PreviousRevision >= Bar.Revision
-                || CorrectionReason is null or BarCorrectionReason.Unspecified)
+                || CorrectionReason is null or BarCorrectionReason.Unknown)
                 throw Invalid("correction provenance is invalid");
         }
         else if (PreviousRevision is not null || CorrectionReason is not null
@@ -132,16 +132,16 @@ public sealed record CanonicalBarArchiveV2
         // normalised. High must cover both open and close, and low must be positive and lie below
         // both. A missing tick time skips the ordering check, because the lifted comparison with
         // null is false.
-        if (bar.Market == MarketCode.Unspecified
+        if (bar.Market == MarketCode.Unknown
             || !Enum.IsDefined(bar.Market)
-            || bar.Segment == MarketSegmentCode.Unspecified
+            || bar.Segment == MarketSegmentCode.Unknown
             || !Enum.IsDefined(bar.Segment)
             || string.IsNullOrWhiteSpace(bar.Symbol)
             || !string.Equals(bar.Symbol, bar.Symbol.Trim().ToUpperInvariant(),
                 StringComparison.Ordinal)
             || string.IsNullOrWhiteSpace(bar.Timeframe.Code)
             || bar.TradingDate == default
-            || bar.Session == MarketSessionCode.Unspecified
+            || bar.Session == MarketSessionCode.Unknown
             || !Enum.IsDefined(bar.Session)
             || bar.OpenTimeUtc.Offset != TimeSpan.Zero
             || bar.CloseTimeUtc.Offset != TimeSpan.Zero
@@ -150,7 +150,7 @@ public sealed record CanonicalBarArchiveV2
             || bar.Low <= 0 || bar.Low > Math.Min(bar.Open, bar.Close)
             || bar.High < bar.Low
             || bar.Volume < 0
-            || (bar.VolumeKind == MarketVolumeKind.Unspecified && bar.Volume != 0)
+            || (bar.VolumeKind == VolumeKind.Unavailable && bar.Volume != 0)
             || bar.TickCount < 0
             || bar.FirstTickTimeUtc?.Offset is { } firstOffset && firstOffset != TimeSpan.Zero
             || bar.LastTickTimeUtc?.Offset is { } lastOffset && lastOffset != TimeSpan.Zero
@@ -177,18 +177,4 @@ public sealed record CanonicalBarArchiveV2
     /// </summary>
     private static InvalidDataException Invalid(string reason) => new(
         $"Canonical archive V2 contract violation: {reason}.");
-}
-
-public sealed record LegacyMarketBarCatalogObjectV1
-{
-    public int SymbolBucket { get; init; }
-    public int ParquetSchemaVersion { get; init; }
-    public string ObjectKey { get; init; } = string.Empty;
-    public string ParquetSha256 { get; init; } = string.Empty;
-    public string SourceSha256 { get; init; } = string.Empty;
-    public long RowCount { get; init; }
-    public long SizeBytes { get; init; }
-    public DateTimeOffset MinOpenTimeUtc { get; init; }
-    public DateTimeOffset MaxCloseTimeUtc { get; init; }
-    public int MaxRevision { get; init; }
 }

@@ -138,7 +138,7 @@ public sealed record CanonicalRedisOhlcBar
                 || low > Math.Min(open, close)
                 || high < low
                 || volume < 0
-                || (volumeKind == VolumeKind.Unknown && volume != 0)
+                || (volumeKind == VolumeKind.Unavailable && volume != 0)
                 || tickCount < 0
                 || firstTickTimeUtc.Offset != TimeSpan.Zero
                 || lastTickTimeUtc.Offset != TimeSpan.Zero

@@ -8,7 +8,7 @@ namespace PelviTra.Contracts.Routing;
 /// </summary>
 public enum BarEventRouteKind
 {
-    Updated = 1,
-    Closed = 2,
-    Corrected = 3
+    BarUpdated = 1,
+    BarClosed = 2,
+    BarCorrected = 3
 }
