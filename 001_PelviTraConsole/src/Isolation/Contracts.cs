@@ -18,3 +18,4 @@ internal sealed record DeleteSymbolListRequest(int Id);
 /// Symbol and AccountNumber may be omitted and then stay null.
 /// </summary>
 internal sealed record CancelOrderRequest(string OrderId, string? Symbol = null, string? AccountNumber = null);
+internal sealed record SymbolRequest(string Symbol);

@@ -32,3 +32,12 @@ internal static class IpcJson
             ? null
             : JsonSerializer.Deserialize<T>(element, Options);
 }
+
+/// <summary>One line of the command pipe (parent to worker).</summary>
+internal sealed record IpcCommand(string Operation, JsonElement Payload);
+
+/// <summary>One line of the rpc pipe from the worker; the parent answers with the same id.</summary>
+internal sealed record RpcRequest(long Id, string Operation, JsonElement Payload);
+
+/// <summary>The parent's answer: a result, or the error that the call throws in the robot.</summary>
+internal sealed record RpcResponse(long Id, JsonElement Result, string? Error);

@@ -48,7 +48,7 @@ public class CompositeExecutionLogger : IExecutionLogger
         }
     }
 
-    public void LogMetric(string name, double value, params (string Tag, string Value)[] tags)
+    public void LogMetric(string name, double value, params (string Key, string? Value)[] tags)
     {
         foreach (var logger in _loggers)
         {

@@ -19,18 +19,18 @@ public class ConsoleExecutionLogger : IExecutionLogger
         _includeProperties = includeProperties;
     }
 
-    public void LogInfo(string category, string message, params (string key, object value)[] properties)
+    public void LogInfo(string category, string message, params (string Key, object? Value)[] properties)
     {
         WriteLog(ConsoleColor.Gray, "INFO", category, message, properties);
     }
 
-    public void LogWarning(string category, string message, params (string key, object value)[] properties)
+    public void LogWarning(string category, string message, params (string Key, object? Value)[] properties)
     {
         WriteLog(ConsoleColor.Yellow, "WARN", category, message, properties);
     }
 
     public void LogError(string category, string message, Exception? exception = null,
-        params (string key, object value)[] properties)
+        params (string Key, object? Value)[] properties)
     {
         lock (_lock)
         {
@@ -50,12 +50,12 @@ public class ConsoleExecutionLogger : IExecutionLogger
         }
     }
 
-    public void LogSignal(string category, string message, params (string key, object value)[] properties)
+    public void LogSignal(string category, string message, params (string Key, object? Value)[] properties)
     {
         WriteLog(ConsoleColor.Magenta, "SIGNAL", category, message, properties);
     }
 
-    public void LogMetric(string name, double value, params (string key, string value)[] tags)
+    public void LogMetric(string name, double value, params (string Key, string? Value)[] tags)
     {
         lock (_lock)
         {
@@ -65,7 +65,7 @@ public class ConsoleExecutionLogger : IExecutionLogger
             System.Console.Write($"{ts}[METRIC] {name} = {value:F2}");
             if (tags.Length > 0)
             {
-                var tagStr = string.Join(", ", tags.Select(t => $"{t.key}={t.value}"));
+                var tagStr = string.Join(", ", tags.Select(t => $"{t.Key}={t.Value}"));
                 System.Console.Write($" | {tagStr}");
             }
             System.Console.WriteLine();
@@ -74,7 +74,7 @@ public class ConsoleExecutionLogger : IExecutionLogger
     }
 
     private void WriteLog(ConsoleColor color, string level, string category, string message,
-        (string key, object value)[] properties)
+        (string Key, object? Value)[] properties)
     {
         lock (_lock)
         {
@@ -101,7 +101,7 @@ public class ConsoleExecutionLogger : IExecutionLogger
         try { System.Console.ResetColor(); } catch (IOException) { }
     }
 
-    private void WriteProperties((string key, object value)[] properties)
+    private void WriteProperties((string Key, object? Value)[] properties)
     {
         // Callers reset the colour after this returns, whether or not any property is written.
         if (!_includeProperties || properties.Length == 0) return;

@@ -77,38 +77,38 @@ public class FileExecutionLogger : IExecutionLogger
         return null;
     }
 
-    public void LogInfo(string category, string message, params (string key, object value)[] properties)
+    public void LogInfo(string category, string message, params (string Key, object? Value)[] properties)
     {
         WriteToFile("INFO", category, message, exception: null, properties);
     }
 
-    public void LogWarning(string category, string message, params (string key, object value)[] properties)
+    public void LogWarning(string category, string message, params (string Key, object? Value)[] properties)
     {
         WriteToFile("WARN", category, message, exception: null, properties);
     }
 
     public void LogError(string category, string message, Exception? exception = null,
-        params (string key, object value)[] properties)
+        params (string Key, object? Value)[] properties)
     {
         WriteToFile("ERROR", category, message, exception, properties);
     }
 
-    public void LogSignal(string category, string message, params (string key, object value)[] properties)
+    public void LogSignal(string category, string message, params (string Key, object? Value)[] properties)
     {
         WriteToFile("SIGNAL", category, message, exception: null, properties);
     }
 
-    public void LogMetric(string name, double value, params (string key, string value)[] tags)
+    public void LogMetric(string name, double value, params (string Key, string? Value)[] tags)
     {
         var tagStr = tags.Length > 0
-            ? " | " + string.Join(", ", tags.Select(t => $"{t.key}={t.value}"))
+            ? " | " + string.Join(", ", tags.Select(t => $"{t.Key}={t.Value}"))
             : "";
         // Metric lines have no timestamp, whatever includeTimestamp is set to.
         WriteLine($"[METRIC] {name} = {value:F2}{tagStr}");
     }
 
     private void WriteToFile(string level, string category, string message,
-        Exception? exception, (string key, object value)[] properties)
+        Exception? exception, (string Key, object? Value)[] properties)
     {
         // The lock keeps one record's lines together for this instance only. Other instances or
         // processes appending to the same file are not coordinated.

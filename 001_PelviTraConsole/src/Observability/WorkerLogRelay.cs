@@ -48,10 +48,10 @@ internal sealed class WorkerRelayLogger : IExecutionLogger
     /// Properties are dropped by every relayed method. Only level, category and message reach the
     /// parent.
     /// </summary>
-    public void LogInfo(string category, string message, params (string key, object value)[] properties)
+    public void LogInfo(string category, string message, params (string Key, object? Value)[] properties)
         => Write("info", category, message);
 
-    public void LogWarning(string category, string message, params (string key, object value)[] properties)
+    public void LogWarning(string category, string message, params (string Key, object? Value)[] properties)
         => Write("warning", category, message);
 
     /// <summary>
@@ -59,15 +59,15 @@ internal sealed class WorkerRelayLogger : IExecutionLogger
     /// no field of its own for it.
     /// </summary>
     public void LogError(string category, string message, Exception? exception = null,
-        params (string key, object value)[] properties)
+        params (string Key, object? Value)[] properties)
         => Write("error", category, exception is null ? message : $"{message} ({exception.GetType().Name}: {exception.Message})");
 
     // Signals are relayed at info level.
-    public void LogSignal(string category, string message, params (string key, object value)[] properties)
+    public void LogSignal(string category, string message, params (string Key, object? Value)[] properties)
         => Write("info", category, message);
 
     // Metrics are not relayed.
-    public void LogMetric(string name, double value, params (string key, string value)[] tags)
+    public void LogMetric(string name, double value, params (string Key, string? Value)[] tags)
     {
     }
 

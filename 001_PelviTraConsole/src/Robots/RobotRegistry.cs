@@ -1,5 +1,3 @@
-using PelviTra.Console.System;
-
 namespace PelviTra.Console.Robots;
 
 public sealed class RobotRegistry : IRobotRegistry

@@ -166,7 +166,7 @@ internal sealed partial class RobotServices
         {
             try
             {
-                Bar? last = (await _history.GetAsync(normalized, BarPeriod.OneMinute, 1).ConfigureAwait(false))
+                Bar? last = (await _history.GetAsync(normalized, BarPeriod.Min1, 1).ConfigureAwait(false))
                     .Bars.LastOrDefault();
                 if (last is not null) _tickCache.TrySeedPrice(normalized, last.Close);
             }
@@ -308,7 +308,7 @@ internal sealed partial class RobotServices
 
     public Task<OrderResult> CancelOrderAsync(
         string orderId,
-        string symbol,
+        string? symbol,
         string? accountNumber,
         CancellationToken cancellationToken = default)
         => _orders?.CancelAsync(orderId, symbol, accountNumber, cancellationToken)
@@ -327,7 +327,7 @@ internal sealed partial class RobotServices
     private static OrderResult DevModeOrderResult() => new()
     {
         IsSuccess = false,
-        Status = OrderStatus.Canceled,
+        Status = OrderStatus.Cancelled,
         ErrorCode = "dev_mode",
         ErrorMessage = "DEV modunda emir gönderilmez."
     };
