@@ -33,6 +33,9 @@ internal sealed class WorkerHost(
     private readonly SemaphoreSlim _commandWriteGate = new(1, 1);
     private StreamWriter? _commands;
 
+    /// <summary>The executable started as the worker: this one, unless a host names another install.</summary>
+    public string WorkerExecutable { get; init; } = Environment.ProcessPath ?? throw new InvalidOperationException("Console yolu bulunamadı.");
+
     /// <summary>Robot names the worker reported as running ("ready").</summary>
     public TaskCompletionSource<IReadOnlyList<string>> Ready { get; } = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
@@ -96,7 +99,7 @@ internal sealed class WorkerHost(
 
     private ProcessStartInfo WorkerStartInfo(string rpcPipe, string commandPipe)
     {
-        var executable = Environment.ProcessPath ?? throw new InvalidOperationException("Console yolu bulunamadı.");
+        var executable = WorkerExecutable;
         var info = new ProcessStartInfo(executable)
         {
             RedirectStandardOutput = true,

@@ -1,0 +1,36 @@
+using System.Net.Http.Json;
+using Microsoft.AspNetCore.Builder;
+using PelviTra.Stub;
+
+namespace PelviTra.Tests.Support;
+
+/// <summary>The stand-in backend of stubs/, started in the test process on a free loopback port.</summary>
+public sealed class StandIn : IAsyncDisposable
+{
+    private readonly WebApplication _app;
+
+    private StandIn(WebApplication app, string baseUrl)
+    {
+        _app = app;
+        BaseUrl = baseUrl;
+    }
+
+    public string BaseUrl { get; }
+
+    public static async Task<StandIn> StartAsync()
+    {
+        var app = StubBackend.Create(["--urls", "http://127.0.0.1:0"]);
+        await app.StartAsync();
+        return new StandIn(app, app.Urls.First());
+    }
+
+    public async Task PostTickAsync(string symbol, decimal price, DateTimeOffset time, long volume = 100)
+    {
+        using var http = new HttpClient();
+        var response = await http.PostAsJsonAsync(BaseUrl + "/api/v1/stub/ticks",
+            new { symbol, price, volume, timestampMs = time.ToUnixTimeMilliseconds() });
+        response.EnsureSuccessStatusCode();
+    }
+
+    public ValueTask DisposeAsync() => _app.DisposeAsync();
+}
