@@ -43,6 +43,8 @@ public sealed class ConsoleInstall : IDisposable
             RedirectStandardError = true,
             WorkingDirectory = Directory
         };
+        // The user's console folder (device identity, log fallback) stays inside the install.
+        info.Environment["XDG_DATA_HOME"] = Path.Combine(Directory, "profile");
         foreach (var arg in args) info.ArgumentList.Add(arg);
         return Process.Start(info)!;
     }
