@@ -20,7 +20,8 @@ public class ProgramTests
         Assert.Contains(output, l => l.Contains("✓ TW [ContinuousLoop]"));
         Assert.Contains(output, l => l.Contains("TW history: 10 bars"));
 
-        Process.Start("kill", ["-INT", console.Id.ToString()])!.WaitForExit();
+        // Ctrl+C: SIGINT to the console process.
+        Assert.Equal(0, Kill(console.Id, 2));
         await console.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
         Assert.Equal(0, console.ExitCode);
         Assert.Contains(output, l => l.EndsWith("TW OnStop"));
@@ -48,6 +49,9 @@ public class ProgramTests
         Assert.Contains(output, l => l.Contains("[License] Console çalışma hakkı alınamadı (403): Bu ortamda Console çalışma hakkı verilmez"));
         Assert.DoesNotContain(output, l => l.Contains("Yükleniyor: TW.dll"));
     }
+
+    [System.Runtime.InteropServices.DllImport("libc", EntryPoint = "kill")]
+    private static extern int Kill(int pid, int signal);
 
     private static ConcurrentQueue<string> Collect(Process process)
     {
