@@ -9,8 +9,8 @@ namespace PelviTra.Tests.Console;
 /// <summary>
 /// The program's own online composition against the stand-in. The stand-in never grants a lease,
 /// so the test begins behind it: it puts a lease of its own into the provider. The Delta robot
-/// uses every online service from its Initialize; the prompt accepts its first order and declines
-/// the second.
+/// uses every online service from its Initialize; the prompt accepts its first order, declines
+/// the second and accepts the rest.
 /// </summary>
 public sealed class OnlineConsole : IAsyncLifetime
 {
@@ -30,9 +30,9 @@ public sealed class OnlineConsole : IAsyncLifetime
         var ticks = new PelviTra.Console.MarketData.TickCache();
         var bars = new PelviTra.Console.MarketData.BarEngine();
         _online = await OnlineServices.ConnectAsync(new ConsoleSettings(Backend.BaseUrl, Backend.BaseUrl), api, session, leases, null,
-            ticks, bars, logger, new ConvictionPrompt(new StringReader("e\nh\n"), TextWriter.Null), CancellationToken.None);
+            ticks, bars, logger, new ConvictionPrompt(new StringReader("e\nh\ne\ne\ne\n"), TextWriter.Null), CancellationToken.None);
         Run = WorkerRun.Start(Backend.BaseUrl, development: false, ["Delta"], (_, _, _) => _online.Services, logger, ticks, bars);
-        await Run.Logger.WaitForAsync(l => l.Contains("delta order 4"), seconds: 40);
+        await Run.Logger.WaitForAsync(l => l.Contains("delta limit"), seconds: 40);
     }
 
     public async Task DisposeAsync()
@@ -70,6 +70,14 @@ public class OnlineTests(OnlineConsole console) : IClassFixture<OnlineConsole>
         await Log.WaitForAsync(l => l.EndsWith("delta order-change ORD-1:Filled:3"));
         await Task.Delay(300);
         Assert.DoesNotContain(Log.Lines, l => l.Contains("order-change") && l.Contains(":4"));
+    }
+
+    [Fact]
+    public async Task Pending_order_is_updated_and_cancelled_by_its_id_alone()
+    {
+        Assert.Contains(Log.Lines, l => l.EndsWith("delta limit ORD-2 Pending Pending Cancelled"));
+        await Log.WaitForAsync(l => l.EndsWith("delta order-change ORD-2:Cancelled:6"));
+        Assert.Contains(Log.Lines, l => l.EndsWith("delta order-change ORD-2:Pending:6"));
     }
 
     [Fact]

@@ -24,6 +24,12 @@ public class TW : Robot
                 .GetAwaiter().GetResult();
             Console.WriteLine($"delta order {quantity} {result.Status} {result.OrderId}");
         }
+        var limit = SendOrderAsync(new OrderRequest { Symbol = "THYAO", Side = OrderSide.Buy, Type = OrderType.Limit, Quantity = 5, Price = 300, AccountNumber = "100200" })
+            .GetAwaiter().GetResult();
+        var updated = UpdateOrderAsync(new OrderUpdateRequest { OrderId = limit.OrderId!, AccountNumber = "100200", PreviousQuantity = 5, Quantity = 6, Price = 301 })
+            .GetAwaiter().GetResult();
+        var cancelled = CancelOrderAsync(limit.OrderId!).GetAwaiter().GetResult();
+        Console.WriteLine($"delta limit {limit.OrderId} {limit.Status} {updated.Status} {cancelled.Status}");
     }
 
     public override void OnTick(Tick tick) => Console.WriteLine($"delta tick {tick.Symbol} {tick.LastPrice}");
