@@ -91,7 +91,11 @@ internal sealed class WorkerHost(
                 stream.PortfolioReceived -= ForwardPortfolio;
                 stream.OrderChangesReceived -= ForwardOrderChanges;
             }
-            if (!worker.HasExited) worker.Kill(entireProcessTree: true);
+            if (!worker.HasExited)
+            {
+                worker.Kill(entireProcessTree: true);
+                await worker.WaitForExitAsync().ConfigureAwait(false);
+            }
             await relay.ConfigureAwait(false);
         }
         return worker.ExitCode;
