@@ -43,12 +43,13 @@ internal sealed class WorkerHost(
     public async Task<int> RunAsync(CancellationToken stop)
     {
         var id = $"{Environment.ProcessId}-{Guid.NewGuid():N}";
-        await using var rpcPipe = new NamedPipeServerStream($"pelvitra-{id}-rpc", PipeDirection.InOut, 1,
+        string rpcPipeName = $"pelvitra-{id}-rpc", commandPipeName = $"pelvitra-{id}-cmd";
+        await using var rpcPipe = new NamedPipeServerStream(rpcPipeName, PipeDirection.InOut, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
-        await using var commandPipe = new NamedPipeServerStream($"pelvitra-{id}-cmd", PipeDirection.Out, 1,
+        await using var commandPipe = new NamedPipeServerStream(commandPipeName, PipeDirection.Out, 1,
             PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
 
-        using var worker = Process.Start(WorkerStartInfo($"pelvitra-{id}-rpc", $"pelvitra-{id}-cmd"))
+        using var worker = Process.Start(WorkerStartInfo(rpcPipeName, commandPipeName))
             ?? throw new InvalidOperationException("Worker süreci başlatılamadı.");
         var relay = Task.WhenAll(
             RelayAsync(worker.StandardOutput, error: false),
