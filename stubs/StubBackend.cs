@@ -36,7 +36,8 @@ public static class StubBackend
         MapUserData(api);
         Broker.Map(api);
         api.MapPost("/stub/ticks", (TickPost tick, MarketFeed feed) =>
-            feed.Post(tick.Symbol, tick.Price, tick.Volume, tick.TimestampMs is { } ms ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : DateTimeOffset.UtcNow)
+            tick.Price <= 0 ? Results.BadRequest(new { message = $"Fiyat geçersiz: {tick.Price}" })
+            : feed.Post(tick.Symbol, tick.Price, tick.Volume, tick.TimestampMs is { } ms ? DateTimeOffset.FromUnixTimeMilliseconds(ms) : DateTimeOffset.UtcNow)
                 ? Results.Accepted()
                 : Results.BadRequest(new { message = $"Bilinmeyen sembol: {tick.Symbol}" }));
         app.MapHub<EnterpriseHub>("/hub/enterprise");

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
@@ -159,7 +160,8 @@ internal sealed class WorkerHost(
     {
         using var reader = new StreamReader(pipe, new UTF8Encoding(false), leaveOpen: true);
         var writer = new StreamWriter(pipe, new UTF8Encoding(false), leaveOpen: true) { AutoFlush = true };
-        var calls = new List<Task>();
+        // Only calls still in flight are held; each one leaves the set when it has been answered.
+        var calls = new ConcurrentDictionary<Task, byte>();
         try
         {
             while (await reader.ReadLineAsync().ConfigureAwait(false) is { } line)
@@ -167,11 +169,14 @@ internal sealed class WorkerHost(
                 RpcRequest? request;
                 try { request = JsonSerializer.Deserialize<RpcRequest>(line, IpcJson.Options); }
                 catch (JsonException) { continue; }
-                if (request is not null) calls.Add(Task.Run(() => AnswerAsync(writer, request)));
+                if (request is null) continue;
+                var call = Task.Run(() => AnswerAsync(writer, request));
+                calls.TryAdd(call, 0);
+                _ = call.ContinueWith(answered => calls.TryRemove(answered, out _), TaskScheduler.Default);
             }
         }
         catch (IOException) { }
-        await Task.WhenAll(calls).ConfigureAwait(false);
+        await Task.WhenAll(calls.Keys).ConfigureAwait(false);
         await writer.DisposeAsync().ConfigureAwait(false);
     }
 

@@ -68,9 +68,9 @@ internal static class WorkerProcess
             foreach (var robot in robots)
                 robot.Instance.AttachRuntime(new RemoteRobotServices(rpc, scheduler, robot, engine.DispatchSchedule));
             await engine.StartAsync(cts.Token);
-            // "ready" is sent only after the engine has started, and it lists the loaded robot
-            // names.
-            await rpc.CallAsync<bool>("ready", new WorkerReadyInfo(robots.Select(x => x.Name).ToArray()), cts.Token);
+            // "ready" is sent only after the engine has started, and it lists the robots the
+            // engine runs (a loaded robot it refused is not among them).
+            await rpc.CallAsync<bool>("ready", new WorkerReadyInfo(engine.Robots.Select(x => x.Name).ToArray()), cts.Token);
 
             try
             {

@@ -22,7 +22,7 @@ internal sealed class RobotEngine : IAsyncDisposable
     private readonly IExecutionLogger _logger;
     private readonly SafetyPolicy _policy;
     private Timer? _watchdog;
-    private bool _stopped;
+    private volatile bool _stopped;
 
     public RobotEngine(IReadOnlyList<LoadedRobot> robots, BarEngine barEngine, JobSchedulerService scheduler,
         IExecutionLogger logger, RobotRuntimeConfig config, SafetyPolicy policy)
@@ -76,7 +76,7 @@ internal sealed class RobotEngine : IAsyncDisposable
 
     public void DispatchTick(Tick tick)
     {
-        foreach (var (robot, supervisor) in _units)
+        foreach (var (robot, supervisor) in Running)
             if (robot.Subscriptions.HasTick(tick.Symbol))
                 supervisor.EnqueueCallback("OnTick(Tick)", () => robot.Instance.OnTick(tick));
     }
@@ -95,18 +95,25 @@ internal sealed class RobotEngine : IAsyncDisposable
 
     public void DispatchSchedule(LoadedRobot robot, string jobName)
     {
-        foreach (var unit in _units)
+        foreach (var unit in Running)
             if (ReferenceEquals(unit.Robot, robot))
                 unit.Supervisor.EnqueueSchedule(jobName);
     }
 
-    /// <summary>Runs every robot's OnStop (within the policy's stop limit), then stops the loops.</summary>
+    /// <summary>
+    /// Runs every robot's OnStop (within the policy's stop limit), then stops the loops. Each
+    /// robot's loop ends right after its own OnStop, so nothing reaches that robot afterwards.
+    /// </summary>
     public async Task StopAllAsync()
     {
         if (_stopped) return;
         _stopped = true;
         _watchdog?.Dispose();
-        var stops = _units.Select(u => RunOnQueue(u, "OnStop", u.Robot.Instance.OnStop)).ToArray();
+        var stops = _units.Select(u => RunOnQueue(u, "OnStop", () =>
+        {
+            try { u.Robot.Instance.OnStop(); }
+            finally { _ = u.Supervisor.StopAsync(); }
+        })).ToArray();
         await WaitAllAsync(stops, _policy.MaxStopTime, "OnStop").ConfigureAwait(false);
         await Task.WhenAll(_units.Select(u => u.Supervisor.StopAsync())).ConfigureAwait(false);
     }
@@ -119,7 +126,7 @@ internal sealed class RobotEngine : IAsyncDisposable
 
     private void OnBarClosed(string symbol, BarPeriod period, Bar bar)
     {
-        foreach (var (robot, supervisor) in _units)
+        foreach (var (robot, supervisor) in Running)
             if (robot.Subscriptions.HasBar(symbol, period))
                 supervisor.EnqueueBarClose(symbol, period, bar);
     }
@@ -129,8 +136,15 @@ internal sealed class RobotEngine : IAsyncDisposable
         if (!ConsoleAccountSubscriptionPolicy.TryNormalizeIdentifier(brokerageCode, out var brokerage)
             || !ConsoleAccountSubscriptionPolicy.TryNormalizeIdentifier(accountNumber, out var account))
             return [];
-        return _units.Where(u => u.Robot.Subscriptions.HasAccount(brokerage, account));
+        return Running.Where(u => u.Robot.Subscriptions.HasAccount(brokerage, account));
     }
+
+    /// <summary>
+    /// The robots events go to: none once the engine is stopping, so events that still arrive
+    /// (a schedule coming due, a last tick) are dropped here quietly instead of being reported as
+    /// a full queue by a robot whose queue has closed.
+    /// </summary>
+    private IEnumerable<(LoadedRobot Robot, RobotSupervisor Supervisor)> Running => _stopped ? [] : _units;
 
     /// <summary>
     /// Queues a callback on the robot's own loop and completes when it has run; a robot that is

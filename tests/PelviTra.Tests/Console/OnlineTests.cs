@@ -10,7 +10,7 @@ namespace PelviTra.Tests.Console;
 /// The program's own online composition against the stand-in. The stand-in never grants a lease,
 /// so the test begins behind it: it puts a lease of its own into the provider. The Delta robot
 /// uses every online service from its Initialize; the prompt accepts its first order, declines
-/// the second and accepts the rest.
+/// the second and accepts the rest. The Echo robot holds Delta's account until its first tick.
 /// </summary>
 public sealed class OnlineConsole : IAsyncLifetime
 {
@@ -30,8 +30,8 @@ public sealed class OnlineConsole : IAsyncLifetime
         var ticks = new PelviTra.Console.MarketData.TickCache();
         var bars = new PelviTra.Console.MarketData.BarEngine();
         _online = await OnlineServices.ConnectAsync(new ConsoleSettings(Backend.BaseUrl, Backend.BaseUrl), api, session, leases, null,
-            ticks, bars, logger, new ConvictionPrompt(new StringReader("e\nh\ne\ne\ne\n"), TextWriter.Null), CancellationToken.None);
-        Run = WorkerRun.Start(Backend.BaseUrl, development: false, ["Delta"], (_, _, _) => _online.Services, logger, ticks, bars);
+            ticks, bars, logger, new ConvictionPrompt(new StringReader("e\nh\ne\ne\ne\ne\n"), TextWriter.Null), CancellationToken.None);
+        Run = WorkerRun.Start(Backend.BaseUrl, development: false, ["Delta", "Echo"], (_, _, _) => _online.Services, logger, ticks, bars);
         await Run.Logger.WaitForAsync(l => l.Contains("delta limit"), seconds: 40);
     }
 
@@ -78,6 +78,20 @@ public class OnlineTests(OnlineConsole console) : IClassFixture<OnlineConsole>
         Assert.Contains(Log.Lines, l => l.EndsWith("delta limit ORD-2 Pending Pending Cancelled"));
         await Log.WaitForAsync(l => l.EndsWith("delta order-change ORD-2:Cancelled:6"));
         Assert.Contains(Log.Lines, l => l.EndsWith("delta order-change ORD-2:Pending:6"));
+    }
+
+    [Fact]
+    public async Task Robot_keeps_its_account_stream_when_another_robot_leaves_the_account()
+    {
+        await Log.WaitForAsync(l => l.EndsWith("echo holds 100200"));
+        var deadline = DateTime.UtcNow.AddSeconds(30);
+        while (Log.Count(l => l.Contains("echo left 100200")) == 0 && DateTime.UtcNow < deadline)
+        {
+            await console.Backend.PostTickAsync("GARAN", 101m, DateTimeOffset.UtcNow);
+            await Task.Delay(500);
+        }
+        var order = (await Log.WaitForAsync(l => l.Contains("echo left 100200"), seconds: 1)).Split(' ')[^1];
+        await Log.WaitForAsync(l => l.EndsWith($"delta order-change {order}:Filled:7"));
     }
 
     [Fact]

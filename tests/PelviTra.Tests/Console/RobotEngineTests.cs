@@ -23,6 +23,15 @@ public class RobotEngineTests
 
         public override void OnTick(Tick tick) { lock (Calls) Calls.Add("tick " + tick.Symbol); }
         public override void OnPortfolio(PortfolioUpdate portfolio) { lock (Calls) Calls.Add("portfolio " + portfolio.AccountNumber); }
+        public override void OnSchedule(string jobName) { lock (Calls) Calls.Add("schedule " + jobName); }
+
+        public override void OnStop()
+        {
+            Thread.Sleep(StopTakes);
+            lock (Calls) Calls.Add("stop");
+        }
+
+        public TimeSpan StopTakes { get; init; }
     }
 
     private static RobotEngine Engine(RecordingLogger logger, params LoadedRobot[] robots)
@@ -49,9 +58,35 @@ public class RobotEngineTests
         engine.DispatchPortfolio(new PortfolioUpdate { BrokerageCode = " DEMO ", AccountNumber = "100200 " });
         await engine.StopAllAsync();
 
-        Assert.Equal(["tick THYAO"], a.Calls);
-        Assert.Equal(["portfolio 100200 "], b.Calls);
+        Assert.Equal(["tick THYAO", "stop"], a.Calls);
+        Assert.Equal(["portfolio 100200 ", "stop"], b.Calls);
         Assert.Empty(twin.Calls);
+    }
+
+    [Fact]
+    public async Task Robot_gets_nothing_after_its_own_OnStop_and_a_schedule_due_at_stop_logs_no_error()
+    {
+        var logger = new RecordingLogger();
+        Recorder slow = new() { StopTakes = TimeSpan.FromSeconds(1) }, looping = new();
+        var loopRobot = new LoadedRobot(looping, "Loop.TW", "Loop", RobotRunMode.ContinuousLoop);
+        loopRobot.Subscriptions.AddTick("THYAO");
+        await using var engine = Engine(logger, new LoadedRobot(slow, "Slow.TW", "Slow", RobotRunMode.None), loopRobot);
+        await engine.StartAsync(CancellationToken.None);
+        await Task.Delay(50);
+
+        // While the slow robot's OnStop runs, the loop robot's schedule keeps coming due and ticks arrive.
+        var stopping = engine.StopAllAsync();
+        while (!stopping.IsCompleted)
+        {
+            engine.DispatchSchedule(loopRobot, "every-second");
+            engine.DispatchTick(new Tick { Symbol = "THYAO" });
+            await Task.Delay(10);
+        }
+        await stopping;
+
+        Assert.Equal("stop", slow.Calls[^1]);
+        lock (looping.Calls) Assert.Equal(["tick", "stop"], looping.Calls.Skip(looping.Calls.Count - 2));
+        Assert.DoesNotContain(logger.Lines, l => l.StartsWith("ERROR"));
     }
 
     [Fact]
