@@ -60,6 +60,7 @@ internal sealed class RemoteRobotServices : IRobotServices
         var priceTargets = new List<string>();
         var barPeriods = new HashSet<BarPeriod>();
         var barTargets = new HashSet<string>(StringComparer.Ordinal);
+        var addedBars = new List<(string Symbol, BarPeriod Period)>();
         // Symbols are compared ordinally after normalization, so differently written forms of one
         // symbol collapse into one.
         foreach (var symbol in normalized.Distinct(StringComparer.Ordinal))
@@ -70,6 +71,7 @@ internal sealed class RemoteRobotServices : IRobotServices
                 {
                     barPeriods.Add(period);
                     barTargets.Add(symbol);
+                    addedBars.Add((symbol, period));
                 }
         }
 
@@ -82,7 +84,18 @@ internal sealed class RemoteRobotServices : IRobotServices
         // [A, B] with periods [1m].
         var payloadSymbols = priceTargets.Union(barTargets, StringComparer.Ordinal).ToArray();
 
-        rpc.Call<bool>("subscribe", new SubscribeRequest(payloadSymbols, barPeriods.ToArray()));
+        try
+        {
+            rpc.Call<bool>("subscribe", new SubscribeRequest(payloadSymbols, barPeriods.ToArray()));
+        }
+        catch
+        {
+            // Roll back only what this call added, as SubscribeTicks does, so a retry sends these
+            // entries to the parent again instead of finding them already registered.
+            foreach (var symbol in priceTargets) robot.Subscriptions.RemovePrice(symbol);
+            foreach (var (symbol, period) in addedBars) robot.Subscriptions.RemoveBar(symbol, period);
+            throw;
+        }
     }
 
     public void SubscribeTicks(Robot caller, IReadOnlyList<string> symbols)

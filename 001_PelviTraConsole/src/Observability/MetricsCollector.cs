@@ -20,11 +20,12 @@ public class MetricsCollector
     public void IncrementCounter(string name, double amount = 1, params (string key, string value)[] tags)
     {
         // Tag order is part of the key: (a,1),(b,2) and (b,2),(a,1) are counted separately. Only
-        // the first call's tags array is kept on the entry.
+        // the first call's tags array is kept on the entry. AddOrUpdate may run the update on
+        // several threads at once for one entry, so the increment is locked to lose none.
         var key = BuildKey(name, tags);
         _counters.AddOrUpdate(key,
             _ => new MetricEntry { Name = name, Value = amount, Tags = tags },
-            (_, existing) => { existing.Value += amount; return existing; });
+            (_, existing) => { lock (existing) existing.Value += amount; return existing; });
     }
 
     /// <summary>Set a gauge to a specific value.</summary>

@@ -103,9 +103,11 @@ internal static class PluginPackageValidator
             throw new InvalidDataException($"TW paketi Console {minimumConsoleVersion}+ gerektiriyor; çalışan sürüm {consoleVersion}.");
         }
 
-        // Unknown capabilities are listed once each, regardless of case, so the error names every
-        // one together instead of failing on the first.
-        var unsupported = manifest.Capabilities
+        // A manifest without a capabilities field asks for none. Unknown capabilities are listed
+        // once each, regardless of case, so the error names every one together instead of failing
+        // on the first.
+        var capabilities = manifest.Capabilities ?? [];
+        var unsupported = capabilities
             .Where(capability => !SupportedCapabilities.Contains(capability))
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray();
@@ -116,6 +118,6 @@ internal static class PluginPackageValidator
 
         // Case-insensitive duplicates collapse to the first spelling met, so "Schedule" then
         // "schedule" leaves only "Schedule".
-        return manifest with { Capabilities = manifest.Capabilities.Distinct(StringComparer.OrdinalIgnoreCase).ToArray() };
+        return manifest with { Capabilities = capabilities.Distinct(StringComparer.OrdinalIgnoreCase).ToArray() };
     }
 }

@@ -26,7 +26,9 @@ public sealed class RobotSubscriptions
     private readonly HashSet<(string BrokerageCode, string AccountNumber)> _accounts = new();
 
     public bool AddPrice(string symbol) { lock (_gate) return _prices.Add(symbol); }
+    public bool RemovePrice(string symbol) { lock (_gate) return _prices.Remove(symbol); }
     public bool AddBar(string symbol, BarPeriod period) { lock (_gate) return _bars.Add((symbol, period)); }
+    public bool RemoveBar(string symbol, BarPeriod period) { lock (_gate) return _bars.Remove((symbol, period)); }
     public bool AddTick(string symbol) { lock (_gate) return _ticks.Add(symbol); }
     public bool RemoveTick(string symbol) { lock (_gate) return _ticks.Remove(symbol); }
     public bool AddAccount(string brokerageCode, string accountNumber) { lock (_gate) return _accounts.Add((brokerageCode, accountNumber)); }

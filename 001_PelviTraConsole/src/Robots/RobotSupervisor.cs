@@ -113,12 +113,17 @@ namespace PelviTra.Console.Robots
             {
                 _state = RobotState.Running;
             }
-            _loopTask = Task.Run(() => RunAsync(_cts.Token));
+            // The token is taken now: a stop may take the source before the loop task runs.
+            var token = _cts.Token;
+            _loopTask = Task.Run(() => RunAsync(token));
         }
 
         public async Task StopAsync()
         {
-            _cts?.Cancel();
+            // The first stop takes the linked source and disposes it after the wait, which
+            // releases its registration on the host token; a later stop finds none to cancel.
+            var cts = Interlocked.Exchange(ref _cts, null);
+            cts?.Cancel();
             _queue.Writer.TryComplete();
             if (_loopTask is not null)
             {
@@ -127,6 +132,7 @@ namespace PelviTra.Console.Robots
                 try { await _loopTask.WaitAsync(TimeSpan.FromSeconds(10)); }
                 catch { }
             }
+            cts?.Dispose();
             // Devre dışı bırakılmış (Failed) robot Stopped'a çekilmez.
             if (_state == RobotState.Running)
             {

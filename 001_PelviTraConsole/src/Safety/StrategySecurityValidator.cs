@@ -274,22 +274,23 @@ public class StrategySecurityValidator
 
         foreach (var type in types)
         {
-            // Inspect public and non-public fields for forbidden types.
-            try
+            // Inspect public and non-public fields for forbidden types. A member whose type cannot
+            // be resolved is recorded as a warning, and the type's other members are still checked.
+            var fields = type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+            foreach (var field in fields)
             {
-                var fields = type.GetFields(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
-                foreach (var field in fields)
+                try
                 {
                     CheckTypeReference(field.FieldType, type.FullName ?? type.Name, "field", field.Name, violations);
                 }
+                catch (Exception ex) { AddUnresolvedMember(type, field.Name, ex, violations); }
             }
-            catch { }
 
             // Inspect methods for forbidden parameter/return types.
-            try
+            var methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
+            foreach (var method in methods)
             {
-                var methods = type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static);
-                foreach (var method in methods)
+                try
                 {
                     CheckTypeReference(method.ReturnType, type.FullName ?? type.Name, "method return", method.Name, violations);
                     foreach (var param in method.GetParameters())
@@ -297,9 +298,20 @@ public class StrategySecurityValidator
                         CheckTypeReference(param.ParameterType, type.FullName ?? type.Name, "parameter", $"{method.Name}.{param.Name}", violations);
                     }
                 }
+                catch (Exception ex) { AddUnresolvedMember(type, method.Name, ex, violations); }
             }
-            catch { }
         }
+    }
+
+    private static void AddUnresolvedMember(Type type, string memberName, Exception ex, List<SecurityViolation> violations)
+    {
+        violations.Add(new SecurityViolation
+        {
+            Level = ViolationLevel.Warning,
+            Category = "TypeLoad",
+            Description = $"Could not resolve member types: {ex.Message}",
+            Location = $"{type.FullName ?? type.Name}.{memberName}"
+        });
     }
 
     private void CheckTypeReference(Type referencedType, string declaringTypeName, string memberKind, string memberName, List<SecurityViolation> violations)

@@ -2,7 +2,9 @@ using System.Net;
 using System.Net.Http.Json;
 using AlveVio.SDK.Enums;
 using AlveVio.SDK.Models;
+using PelviTra.Console.Auth;
 using PelviTra.Console.MarketData;
+using PelviTra.Console.Runtime;
 using PelviTra.Console.Services;
 using PelviTra.Contracts.MarketData;
 using PelviTra.Tests.Support;
@@ -181,6 +183,38 @@ public class MarketDataTests
         var deadline = DateTime.UtcNow.AddSeconds(10);
         while (services.GetLastPrice("ASELS") == 0m && DateTime.UtcNow < deadline) await Task.Delay(50);
         Assert.Equal(lastClose, services.GetLastPrice("ASELS"));
+    }
+
+    [Fact]
+    public async Task Hub_reconnects_on_an_expiring_token_and_stops_on_a_forced_disconnect()
+    {
+        // Both messages stop the connection from inside a hub handler.
+        await using var backend = await StandIn.StartAsync();
+        var session = new ConsoleSession();
+        var api = new HttpClient(session) { BaseAddress = new Uri(backend.BaseUrl) };
+        await session.SignInAsync(api, "demo@pelvitra.local", "demo", CancellationToken.None);
+        var leases = new RuntimeLeaseProvider();
+        leases.Set(new RuntimeLeaseSnapshot("test-lease", "test-instance", DateTime.UtcNow.AddHours(1), 60, 1, 1));
+        var streamTokens = session.StreamTokens(api);
+        var tokens = 0;
+        var logger = new RecordingLogger();
+        var hub = new MarketDataHubClient(backend.BaseUrl, ct => { Interlocked.Increment(ref tokens); return streamTokens(ct); },
+            leases, new TickCache(), new BarEngine(), new MarketDataSubscriptionManager(logger), logger);
+        await hub.ConnectAsync(CancellationToken.None);
+        Assert.True(hub.IsConnected);
+        var tokensBefore = tokens;
+
+        await backend.SendFromHubAsync("TokenExpiring", new { expiresInSeconds = 60 });
+        var deadline = DateTime.UtcNow.AddSeconds(10);
+        while (!(tokens > tokensBefore && hub.IsConnected) && DateTime.UtcNow < deadline) await Task.Delay(50);
+        Assert.True(tokens > tokensBefore && hub.IsConnected, "taze biletle yeniden bağlanmadı");
+
+        await backend.SendFromHubAsync("ForceDisconnect", "takeover");
+        await logger.WaitForAsync(l => l.Contains("Market-data yetkisi sunucu tarafından durduruldu"));
+        deadline = DateTime.UtcNow.AddSeconds(10);
+        while (hub.IsConnected && DateTime.UtcNow < deadline) await Task.Delay(50);
+        Assert.False(hub.IsConnected);
+        await hub.DisposeAsync().AsTask().WaitAsync(TimeSpan.FromSeconds(10));
     }
 
     [Fact]

@@ -1,5 +1,11 @@
+using System.IO.Pipes;
+using System.Text.Json;
+using AlveVio.SDK;
 using AlveVio.SDK.Enums;
 using AlveVio.SDK.Models;
+using PelviTra.Console.Isolation;
+using PelviTra.Console.Robots;
+using PelviTra.Console.Scheduler;
 using PelviTra.Tests.Support;
 
 namespace PelviTra.Tests.Console;
@@ -45,6 +51,42 @@ public class WorkerTests(ProductionWorker worker) : IClassFixture<ProductionWork
 
         Assert.Equal(0, await run.StopAsync());
         Assert.Contains(run.Logger.Lines, l => l.EndsWith("alpha stop"));
+    }
+
+    private sealed class Idle : Robot;
+
+    [Fact]
+    public async Task Subscribe_the_parent_failed_is_sent_again_when_the_robot_retries()
+    {
+        // The test is the parent: it fails the first subscribe call and answers the second.
+        var name = "pelvitra-test-" + Guid.NewGuid().ToString("N");
+        using var parent = new NamedPipeServerStream(name, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        using var pipe = new NamedPipeClientStream(".", name, PipeDirection.InOut, PipeOptions.Asynchronous);
+        await Task.WhenAll(parent.WaitForConnectionAsync(), pipe.ConnectAsync());
+        await using var rpc = new WorkerRpcClient(pipe);
+        var robot = new LoadedRobot(new Idle(), "Idle", "Idle", RobotRunMode.BarClose);
+        var services = new RemoteRobotServices(rpc, new JobSchedulerService(CancellationToken.None), robot, (_, _) => { });
+        var requests = new List<SubscribeRequest>();
+        var answering = Task.Run(async () =>
+        {
+            using var reader = new StreamReader(parent, leaveOpen: true);
+            using var writer = new StreamWriter(parent, leaveOpen: true) { AutoFlush = true };
+            for (var call = 1; call <= 2; call++)
+            {
+                var request = JsonSerializer.Deserialize<RpcRequest>((await reader.ReadLineAsync())!, IpcJson.Options)!;
+                requests.Add(IpcJson.Value<SubscribeRequest>(request.Payload));
+                await writer.WriteLineAsync(JsonSerializer.Serialize(
+                    new RpcResponse(request.Id, IpcJson.Element(true), call == 1 ? "zaman aşımı" : null), IpcJson.Options));
+            }
+        });
+
+        Assert.Throws<InvalidOperationException>(() => services.Subscribe(robot.Instance, ["THYAO"], [BarPeriod.Min1]));
+        services.Subscribe(robot.Instance, ["THYAO"], [BarPeriod.Min1]);
+
+        await answering.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal(["THYAO"], requests[1].Symbols);
+        Assert.Equal([BarPeriod.Min1], requests[1].Periods);
+        Assert.True(robot.Subscriptions.HasBar("THYAO", BarPeriod.Min1));
     }
 
     [Fact]

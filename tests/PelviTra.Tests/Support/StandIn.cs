@@ -1,5 +1,7 @@
 using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.SignalR;
+using Microsoft.Extensions.DependencyInjection;
 using PelviTra.Stub;
 
 namespace PelviTra.Tests.Support;
@@ -31,6 +33,10 @@ public sealed class StandIn : IAsyncDisposable
             new { symbol, price, volume, timestampMs = time.ToUnixTimeMilliseconds() });
         response.EnsureSuccessStatusCode();
     }
+
+    /// <summary>Sends one message from the market-data hub to every connected console.</summary>
+    public Task SendFromHubAsync(string method, object argument)
+        => _app.Services.GetRequiredService<IHubContext<EnterpriseHub>>().Clients.All.SendAsync(method, argument);
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 }
