@@ -2,9 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using AlveVio.SDK.Enums;
 using AlveVio.SDK.Models;
-using PelviTra.Console.Auth;
 using PelviTra.Console.MarketData;
-using PelviTra.Console.Runtime;
 using PelviTra.Console.Services;
 using PelviTra.Contracts.MarketData;
 using PelviTra.Tests.Support;
@@ -190,11 +188,7 @@ public class MarketDataTests
     {
         // Both messages stop the connection from inside a hub handler.
         await using var backend = await StandIn.StartAsync();
-        var session = new ConsoleSession();
-        var api = new HttpClient(session) { BaseAddress = new Uri(backend.BaseUrl) };
-        await session.SignInAsync(api, "demo@pelvitra.local", "demo", CancellationToken.None);
-        var leases = new RuntimeLeaseProvider();
-        leases.Set(new RuntimeLeaseSnapshot("test-lease", "test-instance", DateTime.UtcNow.AddHours(1), 60, 1, 1));
+        var (session, api, leases) = await backend.SignInWithTestLeaseAsync();
         var streamTokens = session.StreamTokens(api);
         var tokens = 0;
         var logger = new RecordingLogger();

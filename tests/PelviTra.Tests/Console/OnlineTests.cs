@@ -1,6 +1,4 @@
-using PelviTra.Console.Auth;
 using PelviTra.Console.Hosting;
-using PelviTra.Console.Runtime;
 using PelviTra.Console.Trading;
 using PelviTra.Tests.Support;
 
@@ -21,11 +19,7 @@ public sealed class OnlineConsole : IAsyncLifetime
     public async Task InitializeAsync()
     {
         Backend = await StandIn.StartAsync();
-        var session = new ConsoleSession();
-        var api = new HttpClient(session) { BaseAddress = new Uri(Backend.BaseUrl) };
-        await session.SignInAsync(api, "demo@pelvitra.local", "demo", CancellationToken.None);
-        var leases = new RuntimeLeaseProvider();
-        leases.Set(new RuntimeLeaseSnapshot("test-lease", "test-instance", DateTime.UtcNow.AddHours(1), 60, 1, 1));
+        var (session, api, leases) = await Backend.SignInWithTestLeaseAsync();
         var logger = new RecordingLogger();
         var ticks = new PelviTra.Console.MarketData.TickCache();
         var bars = new PelviTra.Console.MarketData.BarEngine();

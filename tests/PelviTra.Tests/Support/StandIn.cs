@@ -2,6 +2,8 @@ using System.Net.Http.Json;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.Extensions.DependencyInjection;
+using PelviTra.Console.Auth;
+using PelviTra.Console.Runtime;
 using PelviTra.Stub;
 
 namespace PelviTra.Tests.Support;
@@ -32,6 +34,20 @@ public sealed class StandIn : IAsyncDisposable
         var response = await http.PostAsJsonAsync(BaseUrl + "/api/v1/stub/ticks",
             new { symbol, price, volume, timestampMs = time.ToUnixTimeMilliseconds() });
         response.EnsureSuccessStatusCode();
+    }
+
+    /// <summary>
+    /// Signs the demo user in as the console does. The stand-in never grants a lease, so the test
+    /// begins behind it: the lease in the provider is the test's own.
+    /// </summary>
+    internal async Task<(ConsoleSession Session, HttpClient Api, RuntimeLeaseProvider Leases)> SignInWithTestLeaseAsync()
+    {
+        var session = new ConsoleSession();
+        var api = new HttpClient(session) { BaseAddress = new Uri(BaseUrl) };
+        await session.SignInAsync(api, "demo@pelvitra.local", "demo", CancellationToken.None);
+        var leases = new RuntimeLeaseProvider();
+        leases.Set(new RuntimeLeaseSnapshot("test-lease", "test-instance", DateTime.UtcNow.AddHours(1), 60, 1, 1));
+        return (session, api, leases);
     }
 
     /// <summary>Sends one message from the market-data hub to every connected console.</summary>
