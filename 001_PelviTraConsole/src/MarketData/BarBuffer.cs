@@ -5,8 +5,7 @@ using PelviTra.Contracts.MarketData;
 namespace PelviTra.Console.MarketData;
 
 /// <summary>
-/// What a canonical bar update did to a buffer. Where the hub client and the bar engine name one
-/// outcome differently, both names share a value, so each caller's check fires.
+/// What a canonical bar update did to a buffer.
 /// </summary>
 public enum CanonicalBarApplyResult
 {
@@ -15,7 +14,6 @@ public enum CanonicalBarApplyResult
     Applied = 1,
     /// <summary>The first closed revision of a bar sealed it into the ring.</summary>
     AppliedClosed = 2,
-    Sealed = AppliedClosed,
     /// <summary>The next revision of a closed bar replaced it.</summary>
     AppliedCorrection = 3,
     /// <summary>
@@ -23,10 +21,8 @@ public enum CanonicalBarApplyResult
     /// BarId that another open time owns); the history has to be reloaded.
     /// </summary>
     BufferedMissingPrerequisite = 4,
-    TimestampMismatch = BufferedMissingPrerequisite,
     /// <summary>Kept, but revisions were skipped in between; the history has to be reloaded.</summary>
     BufferedGap = 5,
-    GapReconciliationRequired = BufferedGap,
     /// <summary>A revision or order the buffer already holds or has passed; nothing changed.</summary>
     IgnoredStale = 6
 }
@@ -90,10 +86,10 @@ internal sealed class BarBuffer
             // BarId owns exactly one open time: another id at this time, or this id at another
             // time, means the two sides disagree on the bar's identity.
             if (OwnedElsewhere(update.BarId, bar.OpenTime))
-                return CanonicalBarApplyResult.TimestampMismatch;
+                return CanonicalBarApplyResult.BufferedMissingPrerequisite;
             _closed.TryGetValue(bar.OpenTime, out var held);
             if (held?.BarId is { } heldId && heldId != update.BarId)
-                return CanonicalBarApplyResult.TimestampMismatch;
+                return CanonicalBarApplyResult.BufferedMissingPrerequisite;
 
             var entry = new Entry(bar, update.BarId, update.Revision, update.Order);
             if (!update.IsClosed)
@@ -147,9 +143,7 @@ internal sealed class BarBuffer
     }
 
     /// <summary>Stores a locally closed bar (no canonical identity) and ends the forming bar of its time.</summary>
-#pragma warning disable CS0465 // The bar engine calls it Finalize; it is not a finalizer.
     public void Finalize(Bar bar)
-#pragma warning restore CS0465
     {
         lock (_lock)
         {

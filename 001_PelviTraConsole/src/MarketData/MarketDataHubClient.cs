@@ -368,14 +368,14 @@ internal sealed class MarketDataHubClient : IMarketDataSubscriptionTransport, IA
         var result = _barEngine.ApplyCanonicalBarUpdate(update, period.Value, isSnapshot);
 
         // Bar uygulandığında o sembolün anlık fiyatı kapanış fiyatıyla tohumlanır.
-        if (result is CanonicalBarApplyResult.Applied or CanonicalBarApplyResult.Sealed
+        if (result is CanonicalBarApplyResult.Applied or CanonicalBarApplyResult.AppliedClosed
             && double.IsFinite(update.Close) && update.Close > 0)
         {
             _tickCache.TrySeedPrice(update.Symbol, (decimal)update.Close);
         }
 
-        if (result is CanonicalBarApplyResult.GapReconciliationRequired
-            or CanonicalBarApplyResult.TimestampMismatch)
+        if (result is CanonicalBarApplyResult.BufferedGap
+            or CanonicalBarApplyResult.BufferedMissingPrerequisite)
         {
             _logger.LogWarning(
                 "MarketData",

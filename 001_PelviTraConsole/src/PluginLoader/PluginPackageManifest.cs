@@ -49,7 +49,7 @@ internal static class PluginPackageValidator
             PropertyNameCaseInsensitive = true
         }) ?? throw new InvalidDataException("tw.manifest.json geçersiz.");
 
-        if (manifest.SchemaVersion != 1)
+        if (manifest.SchemaVersion != SdkInfo.PluginManifestSchemaVersion)
         {
             throw new InvalidDataException($"Desteklenmeyen TW manifest şeması: {manifest.SchemaVersion}");
         }

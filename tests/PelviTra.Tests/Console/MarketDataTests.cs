@@ -159,11 +159,11 @@ public class MarketDataTests
         Assert.Equal(CanonicalBarApplyResult.IgnoredStale, Apply(Update("provisional", 0, "0004")));
         Assert.Equal(CanonicalBarApplyResult.AppliedClosed, Apply(Update("closed", 1, "0006")));
         Assert.Equal(CanonicalBarApplyResult.AppliedCorrection, Apply(Update("corrected", 2, "0007", close: 11.2)));
-        Assert.Equal(CanonicalBarApplyResult.GapReconciliationRequired, Apply(Update("corrected", 4, "0008", close: 11.1)));
+        Assert.Equal(CanonicalBarApplyResult.BufferedGap, Apply(Update("corrected", 4, "0008", close: 11.1)));
         Assert.Equal(11.1m, engine.PeekBars("THYAO", BarPeriod.Min1, 1)[0].Close);
         // A correction of a bar never seen, and a BarId that another open time owns.
         Assert.Equal(CanonicalBarApplyResult.BufferedMissingPrerequisite, Apply(Update("corrected", 2, "0009", minute: 5)));
-        Assert.Equal(CanonicalBarApplyResult.TimestampMismatch, Apply(Update("closed", 1, "0010", minute: 7) with { BarId = "bar-0" }));
+        Assert.Equal(CanonicalBarApplyResult.BufferedMissingPrerequisite, Apply(Update("closed", 1, "0010", minute: 7) with { BarId = "bar-0" }));
         Assert.Equal(4, reconciliations);
     }
 
