@@ -32,7 +32,7 @@ public sealed record BacktestDataAssessment
     public bool Ready { get; init; }
 
     /// <summary>Stable status identifier. Example: ready.</summary>
-    public string Status { get; init; } = "not_assessed";
+    public string Status { get; init; } = BacktestDataAssessmentStatus.NotAssessed;
 
     /// <summary>Machine-readable reason. Example: archive-gap.</summary>
     public string Code { get; init; } = "not-assessed";

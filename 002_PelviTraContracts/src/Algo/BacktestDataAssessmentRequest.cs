@@ -1,5 +1,4 @@
 using System.Collections.Immutable;
-using System.Globalization;
 using PelviTra.Contracts.Primitives;
 
 namespace PelviTra.Contracts.Algo;
@@ -59,7 +58,7 @@ public static class BacktestDataAssessmentProblemCodes
         InvalidRequest =>
             "The canonical data assessment request is invalid.",
         TotalBarBudgetExceeded =>
-            $"The canonical data assessment exceeds the {100000.ToString("N0", CultureInfo.InvariantCulture)}-bar total proof budget.",
+            "The canonical data assessment exceeds the 100,000-bar total proof budget.",
         ArchiveTradingDateBudgetExceeded =>
             "The canonical data assessment exceeds the 64-trading-date archive provenance budget for at least one symbol/timeframe item.",
         _ => throw new ArgumentOutOfRangeException(

@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace PelviTra.Contracts.Algo;
 
 /// <summary>
-/// Persisted Phase 1 backtest metadata written to blob-backed 
+/// Persisted backtest metadata written to blob-backed 
 /// immutable run storage.
 /// This is new-generation metadata only and must not embed or 
 /// replace V1 result payloads.
@@ -11,13 +11,13 @@ namespace PelviTra.Contracts.Algo;
 public sealed record BacktestRun
 {
     /// <summary>
-    /// Current Phase 1 backtest run schema version.
+    /// Current backtest run schema version.
     /// Version 2 aligns the persisted cancellation field with the status-first API contract.
     /// </summary>
     public const int CurrentSchemaVersion = 2;
 
     /// <summary>
-    /// Gets the Phase 1 backtest run schema version.
+    /// Gets the backtest run schema version.
     /// </summary>
     [JsonPropertyName("schemaVersion")]
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;

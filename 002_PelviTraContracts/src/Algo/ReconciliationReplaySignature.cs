@@ -53,7 +53,7 @@ public static class ReconciliationReplaySignature
         }
 
         // An HMAC-SHA256 tag is 32 bytes, so a decoded value of any other length cannot match.
-        if (observed.Length != MinimumSecretBytes)
+        if (observed.Length != HMACSHA256.HashSizeInBytes)
             return false;
 
         byte[] key = Encoding.UTF8.GetBytes(secret);

@@ -103,7 +103,7 @@ public static class SavedScanCatchUpContract
         var bar = command.Bar ?? throw new InvalidDataException(
             "Saved-scan catch-up canonical bar is required.");
         // Only schema version 1 and symbol-list universes are accepted.
-        if (command.SchemaVersion != 1
+        if (command.SchemaVersion != SavedScanCatchUpRequestedV1.CurrentSchemaVersion
             || target.DefinitionVersion <= 0
             || target.Market == MarketCode.Unknown
             || target.Timeframe.IsEmpty

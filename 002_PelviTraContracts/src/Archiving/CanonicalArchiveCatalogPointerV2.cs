@@ -12,7 +12,7 @@ public sealed record CanonicalArchiveCatalogPointerV2
     public const int CurrentSchemaVersion = 1;
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
-    public string Format { get; init; } = "canonical-event-parquet-v2";
+    public string Format { get; init; } = BarArchiveFormats.CanonicalEventParquetV2;
     public Guid GenerationId { get; init; }
     public MarketCode Market { get; init; }
     public string Timeframe { get; init; } = string.Empty;
@@ -30,7 +30,7 @@ public sealed record CanonicalArchiveCatalogPointerV2
         if (SchemaVersion != CurrentSchemaVersion
             || !string.Equals(
                 Format,
-                "canonical-event-parquet-v2",
+                BarArchiveFormats.CanonicalEventParquetV2,
                 StringComparison.Ordinal)
             || GenerationId == Guid.Empty
             || Market is 0 || !Enum.IsDefined(Market)

@@ -9,7 +9,7 @@ public sealed record CanonicalArchivePartitionManifestV2
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
 
-    public string Format { get; init; } = "canonical-event-parquet-v2";
+    public string Format { get; init; } = BarArchiveFormats.CanonicalEventParquetV2;
 
     public Guid GenerationId { get; init; }
 
@@ -100,7 +100,7 @@ public sealed record CanonicalArchiveCatalogV2
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
 
-    public string Format { get; init; } = "canonical-event-parquet-v2";
+    public string Format { get; init; } = BarArchiveFormats.CanonicalEventParquetV2;
 
     public Guid GenerationId { get; init; }
 

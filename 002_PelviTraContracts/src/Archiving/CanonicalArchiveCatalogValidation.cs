@@ -6,7 +6,7 @@ namespace PelviTra.Contracts.Archiving;
 internal static class CanonicalArchiveCatalogValidation
 {
     /// <summary>
-    /// Schema version here is fixed at 3, separate from the pointer's CurrentSchemaVersion of 1.
+    /// The schema version is the catalogue's (and manifest's), separate from the pointer's.
     /// Throws InvalidDataException on any failure.
     /// </summary>
     internal static void ValidateIdentity(
@@ -17,10 +17,10 @@ internal static class CanonicalArchiveCatalogValidation
         string timeframe,
         DateTimeOffset createdAtUtc)
     {
-        if (schemaVersion != 3
+        if (schemaVersion != CanonicalArchiveCatalogV2.CurrentSchemaVersion
             || !string.Equals(
                 format,
-                "canonical-event-parquet-v2",
+                BarArchiveFormats.CanonicalEventParquetV2,
                 StringComparison.Ordinal)
             || generationId == Guid.Empty
             || market is 0 || !Enum.IsDefined(market)
@@ -40,7 +40,6 @@ internal static class CanonicalArchiveCatalogValidation
     {
         return !string.IsNullOrWhiteSpace(value)
             && !value.StartsWith("/", StringComparison.Ordinal)
-            && !value.StartsWith('\\')
             && !value.Contains('\\')
             && !value.Split('/').Any(
                 segment => segment.Length == 0 || segment is "." or "..");

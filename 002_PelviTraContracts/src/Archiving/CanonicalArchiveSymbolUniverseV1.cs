@@ -46,7 +46,7 @@ public sealed record CanonicalArchiveSymbolUniverseV1
             || Entries is null
             || Count != Entries.Count
             || Count <= 0
-            || Count > 50000
+            || Count > CanonicalArchiveSymbolCatalog.MaximumSymbols
             || GeneratedAtUtc == default
             || GeneratedAtUtc.Offset != TimeSpan.Zero
             || SourceRevision <= 0

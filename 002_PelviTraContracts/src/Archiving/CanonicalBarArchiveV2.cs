@@ -35,7 +35,7 @@ public sealed record CanonicalBarArchiveV2
         ArgumentNullException.ThrowIfNull(source);
         // The source version is checked before any row is built, so the message names the event
         // rather than the row.
-        if (source.SchemaVersion != CurrentSchemaVersion)
+        if (source.SchemaVersion != MarketBarClosedEvent.CurrentSchemaVersion)
             throw Invalid("closed-event schema version is unsupported");
         var row = new CanonicalBarArchiveV2
         {
@@ -59,7 +59,7 @@ public sealed record CanonicalBarArchiveV2
         DateTimeOffset archivedAtUtc)
     {
         ArgumentNullException.ThrowIfNull(source);
-        if (source.SchemaVersion != CurrentSchemaVersion)
+        if (source.SchemaVersion != MarketBarCorrectedEvent.CurrentSchemaVersion)
             throw Invalid("corrected-event schema version is unsupported");
         var row = new CanonicalBarArchiveV2
         {
@@ -111,7 +111,7 @@ public sealed record CanonicalBarArchiveV2
         if (EventKind == ArchiveEventKind.BarCorrected)
         {
             // A correction must cite an earlier positive revision, so a bar at revision 3 may cite
-            // 1 or 2 but not 3. Its reason must be set and not Unspecified, while the detail text
+            // 1 or 2 but not 3. Its reason must be set and not Unknown, while the detail text
             // stays optional.
             if (PreviousRevision is null or <= 0
                 || PreviousRevision >= Bar.Revision

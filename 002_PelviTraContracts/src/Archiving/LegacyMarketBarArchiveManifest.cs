@@ -33,7 +33,7 @@ public sealed record LegacyMarketBarPartitionManifestV1
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
 
-    public string Format { get; init; } = "canonical-parquet-v1";
+    public string Format { get; init; } = BarArchiveFormats.CanonicalParquetV1;
 
     public Guid SnapshotId { get; init; }
 
@@ -67,7 +67,7 @@ public sealed record LegacyMarketBarPartitionManifestV1
         // The type is written as Primitives.Timeframe because this record's Timeframe string
         // property hides the type name here.
         if (SchemaVersion != CurrentSchemaVersion ||
-            !string.Equals(Format, "canonical-parquet-v1", StringComparison.Ordinal) ||
+            !string.Equals(Format, BarArchiveFormats.CanonicalParquetV1, StringComparison.Ordinal) ||
             SnapshotId == Guid.Empty ||
             !LegacyMarketBarCatalogValidation.IsSafeMarket(Market) ||
             !Primitives.Timeframe.TryParse(Timeframe, out _) ||
@@ -155,7 +155,7 @@ public sealed record LegacyMarketBarCatalogV1
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
 
-    public string Format { get; init; } = "canonical-parquet-v1";
+    public string Format { get; init; } = BarArchiveFormats.CanonicalParquetV1;
 
     public Guid SnapshotId { get; init; }
 
@@ -179,7 +179,7 @@ public sealed record LegacyMarketBarCatalogV1
     public void EnsureValid()
     {
         if (SchemaVersion != CurrentSchemaVersion ||
-            !string.Equals(Format, "canonical-parquet-v1", StringComparison.Ordinal) ||
+            !string.Equals(Format, BarArchiveFormats.CanonicalParquetV1, StringComparison.Ordinal) ||
             SnapshotId == Guid.Empty ||
             !LegacyMarketBarCatalogValidation.IsSafeMarket(Market) ||
             !LegacyMarketBarCatalogValidation.IsUtc(CreatedAtUtc) ||

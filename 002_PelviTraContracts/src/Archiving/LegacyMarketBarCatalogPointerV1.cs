@@ -1,5 +1,3 @@
-using PelviTra.Contracts.Archiving;
-
 namespace PelviTra.Contracts.Archiving;
 
 /// <summary>
@@ -11,7 +9,7 @@ public sealed record LegacyMarketBarCatalogPointerV1
     public const int CurrentSchemaVersion = 1;
 
     public int SchemaVersion { get; init; } = CurrentSchemaVersion;
-    public string Format { get; init; } = "canonical-parquet-v1";
+    public string Format { get; init; } = BarArchiveFormats.CanonicalParquetV1;
     public Guid SnapshotId { get; init; }
     public string Market { get; init; } = string.Empty;
     public string CatalogObjectKey { get; init; } = string.Empty;
@@ -23,7 +21,7 @@ public sealed record LegacyMarketBarCatalogPointerV1
         // Every failed check throws the same InvalidDataException, so the message never says which
         // field broke. Format is compared ordinally and is case-sensitive.
         if (SchemaVersion != CurrentSchemaVersion
-            || !string.Equals(Format, "canonical-parquet-v1", StringComparison.Ordinal)
+            || !string.Equals(Format, BarArchiveFormats.CanonicalParquetV1, StringComparison.Ordinal)
             || SnapshotId == Guid.Empty
             || !LegacyMarketBarCatalogValidation.IsSafeMarket(Market)
             || !LegacyMarketBarCatalogValidation.IsSafeObjectKey(CatalogObjectKey)

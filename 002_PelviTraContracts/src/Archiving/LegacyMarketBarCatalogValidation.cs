@@ -35,7 +35,6 @@ internal static class LegacyMarketBarCatalogValidation
     {
         if (string.IsNullOrWhiteSpace(value)
             || value.StartsWith("/", StringComparison.Ordinal)
-            || value.StartsWith('\\')
             || value.Contains('\\'))
         {
             return false;

@@ -167,9 +167,8 @@ public static class HotProjectionAttestationCodec
         {
             Validate(attestation, requireSignature: true);
             ValidateKey(key);
-            // The signature must decode to exactly 32 bytes, which is the HMAC-SHA256 output
-            // length that also equals MinimumSigningKeyBytes.
-            if (!TryBase64UrlDecode(attestation.Signature, MinimumSigningKeyBytes, out var actualSignature))
+            // The signature must decode to exactly the HMAC-SHA256 output length.
+            if (!TryBase64UrlDecode(attestation.Signature, HMACSHA256.HashSizeInBytes, out var actualSignature))
             {
                 return false;
             }
@@ -345,7 +344,7 @@ public static class HotProjectionAttestationCodec
             throw new InvalidDataException("Hot projection attestation invariants failed.");
         }
 
-        if (requireSignature && !TryBase64UrlDecode(value.Signature, MinimumSigningKeyBytes, out _))
+        if (requireSignature && !TryBase64UrlDecode(value.Signature, HMACSHA256.HashSizeInBytes, out _))
         {
             throw new InvalidDataException("Hot projection attestation signature is invalid.");
         }

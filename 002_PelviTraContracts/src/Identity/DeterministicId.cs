@@ -155,9 +155,9 @@ public static class DeterministicId
     {
         // Unlike Create, the output has no scope prefix and uses uppercase hex. Both parts are
         // trimmed, but neither is case-folded.
-        const char groupSeparator = '|';
+        const char separator = '|';
         string scope = string.Join(
-            groupSeparator,
+            separator,
             Require(customerId, nameof(customerId)),
             Require(strategyId, nameof(strategyId)));
         return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(scope)));

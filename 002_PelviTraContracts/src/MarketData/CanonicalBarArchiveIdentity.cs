@@ -15,8 +15,9 @@ public static class CanonicalBarArchiveIdentity
         ArgumentException.ThrowIfNullOrWhiteSpace(symbol);
         var normalized = symbol.Trim().ToUpperInvariant();
         var hash = SHA256.HashData(Encoding.UTF8.GetBytes(normalized));
-        // The first 8 hash bytes read big-endian, modulo 64, give 0..63, so the checked cast
-        // cannot overflow. Changing 64 or the hashing remaps every archived symbol.
-        return checked((int)(BinaryPrimitives.ReadUInt64BigEndian(hash) % 64u));
+        // The first 8 hash bytes read big-endian, modulo the bucket count, give 0..63, so the
+        // checked cast cannot overflow. Changing the count or the hashing remaps every archived
+        // symbol.
+        return checked((int)(BinaryPrimitives.ReadUInt64BigEndian(hash) % CanonicalBarArchiveLimits.SymbolBucketCount));
     }
 }

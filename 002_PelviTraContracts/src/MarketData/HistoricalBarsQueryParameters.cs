@@ -31,7 +31,7 @@ public sealed record HistoricalBarsQueryParameters(
     /// Minute intervals use bars per 24 hours, e.g. "5m" gives 288. Other intervals use Limit.
     /// Everything is capped at 1000, so "1m" gives 1000.
     /// </summary>
-    public int EstimatedBarCount => Math.Min(1000, Interval switch
+    public int EstimatedBarCount => Math.Min(HistoricalBarsQueryPolicy.MaximumBarsPerResponse, Interval switch
     {
         "1m" => 1440, "3m" => 480, "5m" => 288, "15m" => 96,
         "30m" => 48, "60m" => 24, "240m" => 6,

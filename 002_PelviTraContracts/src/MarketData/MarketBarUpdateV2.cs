@@ -26,7 +26,7 @@ public sealed record MarketBarUpdateV2
     /// Defaults to "provisional" when the field is absent or the record is built without it.
     /// </summary>
     [JsonPropertyName("eventKind")]
-    public string EventKind { get; init; } = "provisional";
+    public string EventKind { get; init; } = MarketBarEventKinds.Provisional;
 
     [JsonPropertyName("symbol")]
     public string Symbol { get; init; } = string.Empty;

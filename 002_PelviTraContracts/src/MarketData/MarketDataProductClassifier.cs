@@ -2,7 +2,7 @@ namespace PelviTra.Contracts.MarketData;
 
 public static class MarketDataProductClassifier
 {
-    private static readonly MarketDataProductSegment[] PayRequirement = new MarketDataProductSegment[1];
+    private static readonly MarketDataProductSegment[] PayRequirement = { MarketDataProductSegment.Pay };
     /// <summary>
     /// Index symbols lacking the "X" prefix; ordinal matching works because Normalize has already
     /// upper-cased the input.

@@ -25,9 +25,9 @@ public sealed record MarketPerformanceSymbolSnapshotV1(
     MarketPerformanceAnchorV1 OneYear,
     MarketPerformanceAnchorV1 ThreeYears,
     MarketPerformanceAnchorV1 FiveYears,
-    string AdjustmentMode = "unadjusted-price",
-    string MethodologyVersion = "rolling-final-close-v1",
-    string Source = "barpersistor.market_bars.final.1D")
+    string AdjustmentMode = MarketPerformanceProjectionV1.AdjustmentMode,
+    string MethodologyVersion = MarketPerformanceProjectionV1.MethodologyVersion,
+    string Source = MarketPerformanceProjectionV1.Source)
 {
     /// <summary>
     /// Outside the positional list: deconstruction skips these, they stay null unless set in an

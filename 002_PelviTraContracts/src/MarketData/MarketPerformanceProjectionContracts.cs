@@ -21,9 +21,9 @@ public sealed record MarketPerformanceProjectionPointerV1(
     DateTime DataAsOfUtc,
     DateTime SourceWatermarkUtc,
     DateTime ProjectedAtUtc,
-    string AdjustmentMode = "unadjusted-price",
-    string MethodologyVersion = "rolling-final-close-v1",
-    string Source = "barpersistor.market_bars.final.1D")
+    string AdjustmentMode = MarketPerformanceProjectionV1.AdjustmentMode,
+    string MethodologyVersion = MarketPerformanceProjectionV1.MethodologyVersion,
+    string Source = MarketPerformanceProjectionV1.Source)
 {
     /// <summary>
     /// These sit outside the primary constructor, so they are set only through an initializer and

@@ -82,14 +82,14 @@ public static class MarketPerformanceProjectionV1
     /// </summary>
     public static DateOnly CalculateTargetTradingDate(DateOnly asOfTradingDate, string period) => period switch
     {
-        "1W" => asOfTradingDate.AddDays(-7),
-        "1M" => asOfTradingDate.AddMonths(-1),
-        "3M" => asOfTradingDate.AddMonths(-3),
-        "6M" => asOfTradingDate.AddMonths(-6),
-        "YTD" => new DateOnly(asOfTradingDate.Year, 1, 1),
-        "1Y" => asOfTradingDate.AddYears(-1),
-        "3Y" => asOfTradingDate.AddYears(-3),
-        "5Y" => asOfTradingDate.AddYears(-5),
+        MarketPerformancePeriodsV1.OneWeek => asOfTradingDate.AddDays(-7),
+        MarketPerformancePeriodsV1.OneMonth => asOfTradingDate.AddMonths(-1),
+        MarketPerformancePeriodsV1.ThreeMonths => asOfTradingDate.AddMonths(-3),
+        MarketPerformancePeriodsV1.SixMonths => asOfTradingDate.AddMonths(-6),
+        MarketPerformancePeriodsV1.YearToDate => new DateOnly(asOfTradingDate.Year, 1, 1),
+        MarketPerformancePeriodsV1.OneYear => asOfTradingDate.AddYears(-1),
+        MarketPerformancePeriodsV1.ThreeYears => asOfTradingDate.AddYears(-3),
+        MarketPerformancePeriodsV1.FiveYears => asOfTradingDate.AddYears(-5),
         _ => throw new ArgumentOutOfRangeException(nameof(period), period, "A canonical market-performance period is required."),
     };
 

@@ -35,8 +35,7 @@ public static class RoutingKeys
         // Trimming and uppercasing make " thyao" and "THYAO" the same key, e.g. (Bist, " thyao")
         // gives "bist.THYAO". The venue prefix keeps the same symbol on two venues from sharing a
         // key.
-        var up = symbol.Trim().ToUpperInvariant();
-        return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}.{1}", MarketSegment(market), up);
+        return string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0}.{1}", MarketSegment(market), symbol.Trim().ToUpperInvariant());
     }
 
     /// <summary>Borsa ve sembolden bölüm indeksini hesaplar; aynı borsa + sembol her zaman aynı bölüme düşer.</summary>
@@ -99,12 +98,11 @@ public static class RoutingKeys
 
         // Consumer keys must use the same normalization as the binding patterns built for that
         // consumer, or bindings stop matching.
-        var c = NormalizeRouteSegment(consumer);
         var normalizedKind = eventKind.ToString().ToLowerInvariant();
         return string.Format(
             System.Globalization.CultureInfo.InvariantCulture,
             "{0}.bar.{1}.{2}.{3}",
-            c,
+            NormalizeRouteSegment(consumer),
             normalizedKind,
             TimeframeRouteSegment(timeframe),
             shardIndex);
@@ -188,11 +186,10 @@ public static class RoutingKeys
         }
 
         // " Algo Runtime " becomes "algo-runtime", so the key is "algo-runtime.bar.1h.4".
-        var c = NormalizeRouteSegment(consumer);
         return string.Format(
             System.Globalization.CultureInfo.InvariantCulture,
             "{0}.bar.{1}.{2}",
-            c,
+            NormalizeRouteSegment(consumer),
             timeframe.ToLowerInvariant(),
             shardIndex);
     }
@@ -219,14 +216,13 @@ public static class RoutingKeys
         {
             throw new ArgumentException("timeframe required", nameof(timeframe));
         }
-        var c = NormalizeRouteSegment(consumer);
         // The trailing '*' stands for the shard. The pattern has four segments, so it matches
         // BarsRoutingKeyForConsumer keys but not the five-segment keys from
         // MarketBarRoutingKeyForConsumer.
         return string.Format(
             System.Globalization.CultureInfo.InvariantCulture,
             "{0}.bar.{1}.*",
-            c,
+            NormalizeRouteSegment(consumer),
             timeframe.ToLowerInvariant());
     }
 
@@ -251,7 +247,7 @@ public static class RoutingKeys
         string.Format(
             System.Globalization.CultureInfo.InvariantCulture,
             "{0}.{1}.{2}.{3}.{4}",
-            "indicators",
+            Channels.IndicatorPrefix,
             customerId.ToLowerInvariant(),
             timeframe.ToLowerInvariant(),
             symbol.ToUpperInvariant(),
@@ -330,16 +326,16 @@ public static class RoutingKeys
             {
                 throw new ArgumentException("suffix required", nameof(suffix));
             }
-            var c = NormalizeRouteSegment(consumer);
-            var s = NormalizeRouteSegment(suffix);
+            var normalizedConsumer = NormalizeRouteSegment(consumer);
+            var normalizedSuffix = NormalizeRouteSegment(suffix);
             // BIST queues carry no venue segment, matching BIST's bare exchange name. For example,
             // ("Algo Runtime", Bist, "closed") gives "algo-runtime.market-bars.closed", and with
             // OkxTr it gives "algo-runtime.market-bars.okxtr.closed".
             if (market == MarketCode.Bist)
             {
-                return c + ".market-bars." + s;
+                return normalizedConsumer + ".market-bars." + normalizedSuffix;
             }
-            return c + ".market-bars." + MarketSegment(market) + "." + s;
+            return normalizedConsumer + ".market-bars." + MarketSegment(market) + "." + normalizedSuffix;
         }
 
         /// <summary>Adın bilinen bir borsanın bar exchange'i olup olmadığını döndürür.</summary>

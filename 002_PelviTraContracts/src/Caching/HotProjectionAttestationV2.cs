@@ -585,7 +585,7 @@ public static class HotProjectionAttestationV2Codec
             Validate(attestation, requireSignature: true);
             ValidateKey(key);
 
-            if (!TryBase64UrlDecode(attestation.Signature, 32, out var actual))
+            if (!TryBase64UrlDecode(attestation.Signature, HMACSHA256.HashSizeInBytes, out var actual))
             {
                 return false;
             }
@@ -806,7 +806,7 @@ public static class HotProjectionAttestationV2Codec
             throw new InvalidDataException("Hot projection v2 attestation invariants failed.");
         }
 
-        if (requireSignature && !TryBase64UrlDecode(value.Signature, 32, out _))
+        if (requireSignature && !TryBase64UrlDecode(value.Signature, HMACSHA256.HashSizeInBytes, out _))
         {
             throw new InvalidDataException("Hot projection v2 signature is invalid.");
         }

@@ -20,13 +20,13 @@ namespace PelviTra.Contracts.Algo
         public DateTimeOffset? LastFinalBarUtc { get; init; }
         public DateTimeOffset? CompleteThroughUtc { get; init; }
         public DateTimeOffset? FirstGapUtc { get; init; }
-        public string ContentDigestKind { get; init; } = "canonical-selected-final-bars.v2";
+        public string ContentDigestKind { get; init; } = BacktestDataAssessment.ContentDigestKind;
         public string CanonicalContentSha256 { get; init; } = string.Empty;
         public string WarmGenerationDigest { get; init; } = string.Empty;
         public string WarmGenerationDigestKind { get; init; } =
-            "candledata-selected-warm-revisions.v1";
+            BacktestDataAssessment.WarmGenerationDigestKind;
         public string ArchiveDigestKind { get; init; } =
-            "datajobs-completed-partition-and-bucket-manifest.v1";
+            BacktestDataAssessment.ArchiveDigestKind;
         public string ArchiveGenerationDigest { get; init; } = string.Empty;
         public int ArchiveCatalogPartitionCount { get; init; }
         public int RequiredColdPartitionCount { get; init; }
