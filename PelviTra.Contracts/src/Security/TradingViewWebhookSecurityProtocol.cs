@@ -67,7 +67,7 @@ public static class TradingViewWebhookSecurityProtocol
 
         var encodedPayload = Base64UrlEncode(JsonSerializer.SerializeToUtf8Bytes(payload, TokenJsonOptions));
         var unsigned = $"{Version}.{encodedPayload}";
-        Span<byte> mac = stackalloc byte[32];
+        Span<byte> mac = stackalloc byte[HMACSHA256.HashSizeInBytes];
         HMACSHA256.TryHashData(
             signingKey,
             Encoding.ASCII.GetBytes(unsigned),
@@ -91,8 +91,8 @@ public static class TradingViewWebhookSecurityProtocol
         if (parts.Length != 3 ||
             !string.Equals(parts[0], Version, StringComparison.Ordinal) ||
             !TryBase64UrlDecode(parts[1], 1024, out var payloadBytes) ||
-            !TryBase64UrlDecode(parts[2], 32, out var providedMac) ||
-            providedMac.Length != 32)
+            !TryBase64UrlDecode(parts[2], HMACSHA256.HashSizeInBytes, out var providedMac) ||
+            providedMac.Length != HMACSHA256.HashSizeInBytes)
         {
             return false;
         }
@@ -120,7 +120,7 @@ public static class TradingViewWebhookSecurityProtocol
         // The MAC covers the payload segment exactly as received, not a re-serialization. Any
         // change to its encoding breaks the match.
         var unsigned = $"{Version}.{parts[1]}";
-        Span<byte> expectedMac = stackalloc byte[32];
+        Span<byte> expectedMac = stackalloc byte[HMACSHA256.HashSizeInBytes];
         HMACSHA256.TryHashData(
             key,
             Encoding.ASCII.GetBytes(unsigned),
@@ -507,8 +507,8 @@ public static class TradingViewWebhookSecurityProtocol
         string providedSignature)
     {
         if (signingKey.Length < 32 ||
-            !TryBase64UrlDecode(providedSignature, 32, out var provided) ||
-            provided.Length != 32)
+            !TryBase64UrlDecode(providedSignature, HMACSHA256.HashSizeInBytes, out var provided) ||
+            provided.Length != HMACSHA256.HashSizeInBytes)
         {
             return false;
         }
